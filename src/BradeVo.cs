@@ -18,6 +18,8 @@ namespace BradeVo
     public static class App
     {
         public const string Version = "1.0.36";
+        // The update server's base address; BRADEVO_SERVER points it elsewhere, such as a stand-in server.
+        public static readonly string Server = Environment.GetEnvironmentVariable("BRADEVO_SERVER") ?? "https://203.0.113.10";
         public static readonly string SettingsDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BradeVo");
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode)] static extern uint GetPrivateProfileString(string section, string key, string fallback, StringBuilder result, uint size, string path);
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)] static extern bool WritePrivateProfileString(string section, string key, string value, string path);
@@ -61,7 +63,7 @@ namespace BradeVo
                     // a 304 always refers to a list already in hand.
                     if (cachePresent && File.Exists(etagFile) && EntityTagHeaderValue.TryParse(File.ReadAllText(etagFile), out cachedTag)) c.DefaultRequestHeaders.IfNoneMatch.Add(cachedTag);
                     byte[] bytes; string newTag = null;
-                    using (HttpResponseMessage r = c.GetAsync("https://203.0.113.10/launcher/stable.json", token).GetAwaiter().GetResult())
+                    using (HttpResponseMessage r = c.GetAsync(UpdateEngine.Endpoint, token).GetAwaiter().GetResult())
                     {
                         // A 304 is only accepted when a verified cache was adopted. Without one,
                         // If-None-Match is never sent, and a stray 304 reaches

@@ -71,7 +71,7 @@ public class LauncherForm : Form {
         play = ButtonText("ИГРАТЬ  ›", 882, 580, 176,52, true); play.Enabled=false; play.Click += delegate { Launch(); };
 
         version = LabelText("Лаунчер 1.0.36  ·  Windows", 695, 647, 368,21, 8, muted);
-        ButtonText("САЙТ ИГРЫ  ↗", 44, 629, 180, 34, false).Click += delegate { Process.Start(new ProcessStartInfo("https://203.0.113.10/") { UseShellExecute=true }); };
+        ButtonText("САЙТ ИГРЫ  ↗", 44, 629, 180, 34, false).Click += delegate { Process.Start(new ProcessStartInfo(App.Server + "/") { UseShellExecute=true }); };
         Button shortcut = ButtonText("ЯРЛЫК НА РАБОЧИЙ СТОЛ", 238, 629, 267, 34, false);
         shortcut.Click += delegate { try { CreateDesktopShortcut(); shortcut.Text="ЯРЛЫК СОЗДАН  ✓"; } catch(Exception ex){ MessageBox.Show(this,ex.Message,"BradeVo",MessageBoxButtons.OK,MessageBoxIcon.Information); } };
         Button control = ButtonText("УПРАВЛЕНИЕ", 519, 629, 134, 34, false);

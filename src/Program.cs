@@ -37,7 +37,7 @@ namespace BradeVo
 
     public static class SelfUpdater
     {
-        public const string Endpoint = "https://203.0.113.10/launcher/launcher-stable.json";
+        public static readonly string Endpoint = App.Server + "/launcher/launcher-stable.json";
 
         public static LauncherRelease Verify(byte[] bytes)
         {
@@ -59,7 +59,7 @@ namespace BradeVo
             // Round-tripping through Version rejects text such as "1.02", which parses as 1.2, so
             // the folder name and later comparisons use one spelling. Only lowercase hex passes,
             // and the hashes are later compared to UpdateEngine.Hash by exact string equality.
-            if (r == null || r.schema != 1 || !Version.TryParse(r.version, out v) || v.ToString() != r.version || !Uri.TryCreate(r.zipUrl, UriKind.Absolute, out u) || r.zipUrl != "https://203.0.113.10/downloads/BradeVo-Launcher.zip" || r.zipBytes < 1 || r.zipBytes > 8388608 || r.exeBytes < 1 || r.exeBytes > 16777216
+            if (r == null || r.schema != 1 || !Version.TryParse(r.version, out v) || v.ToString() != r.version || !Uri.TryCreate(r.zipUrl, UriKind.Absolute, out u) || r.zipUrl != App.Server + "/downloads/BradeVo-Launcher.zip" || r.zipBytes < 1 || r.zipBytes > 8388608 || r.exeBytes < 1 || r.exeBytes > 16777216
                 || !Regex.IsMatch(r.zipSha256 ?? "", "^[a-f0-9]{64}$") || !Regex.IsMatch(r.exeSha256 ?? "", "^[a-f0-9]{64}$"))
                 throw new InvalidDataException("Неверное обновление лаунчера.");
             return r;

@@ -13,7 +13,7 @@ using System.Web.Script.Serialization;
 
 namespace BradeVo {
 public static class UpdateEngine {
-  public const string Endpoint = "https://203.0.113.10/launcher/stable.json";
+  public static readonly string Endpoint = App.Server + "/launcher/stable.json";
   [DllImport("kernel32.dll")] private static extern IntPtr OpenProcess(uint access, bool inherit, int pid);
   [DllImport("kernel32.dll", CharSet = CharSet.Unicode)] private static extern bool QueryFullProcessImageName(IntPtr process, int flags, StringBuilder name, ref int size);
   [DllImport("kernel32.dll")] private static extern bool CloseHandle(IntPtr handle);
@@ -130,7 +130,7 @@ public static class UpdateEngine {
   public static string Target(string root, string relative) {
     string full = Path.GetFullPath(Path.Combine(root, relative.Replace('/', Path.DirectorySeparatorChar)));
     // The trailing separator stops a sibling such as C:\Game2 from passing as inside C:\Game.
-    if (!full.StartsWith(Path.GetFullPath(root).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)) throw new IOException("Путь выходит из папки клиента.");
+    if (!full.StartsWith(Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new IOException("Путь выходит из папки клиента.");
     // A lexical check is not enough: a directory junction inside the folder could still
     // lead writes outside it.
     NoLinks(full);
@@ -161,7 +161,7 @@ public static class UpdateEngine {
     string full = DetectRoot(selected); NoLinks(full);
     if (File.Exists(Path.Combine(full, "system", "Asda2.exe"))) return full;
     int known = new[] { "Data", "system", "juidata", "map" }.Count(name => Directory.Exists(Path.Combine(full, name)));
-    return known >= 2 || Path.GetFileName(full).IndexOf("Asda", StringComparison.OrdinalIgnoreCase) >= 0 ? full : Path.Combine(full, "BradeVo");
+    return known >= 2 || Path.GetFileName(full).IndexOf("Asda", StringComparison.OrdinalIgnoreCase) >= 0 || Path.GetFileName(full).Equals("BradeVo", StringComparison.OrdinalIgnoreCase) ? full : Path.Combine(full, "BradeVo");
   }
   private static void PrepareInstallDirectory(string root) {
     ValidateInstallRoot(root);
