@@ -15,11 +15,11 @@ using System.Text;
 using System.Xml;
 using BradeVo;
 
-static class ReleaseTool
+public static class ReleaseTool
 {
     const string Www = "stubs/server/www/";
 
-    static int Main(string[] args)
+    public static int Main(string[] args)
     {
         if (args.Length == 1 && args[0] == "client") Client();
         else if (args.Length == 3 && args[0] == "launcher") Launcher(args[1], args[2]);
@@ -32,7 +32,7 @@ static class ReleaseTool
     /// The exact UTF-8 bytes of the payload, signed with RSA-SHA256 (PKCS#1 v1.5), in the envelope
     /// that UpdateEngine.Verify and SelfUpdater.Verify read.
     /// </summary>
-    static byte[] Sign(object payload)
+    public static byte[] Sign(object payload)
     {
         var key = new XmlDocument(); key.Load("stubs/publisher-key.xml");
         var raw = Encoding.UTF8.GetBytes(UpdateEngine.Json(payload));
