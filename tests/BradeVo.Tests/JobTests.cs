@@ -33,8 +33,8 @@ namespace BradeVo.Tests
             var root = Env.Temp(); var cache = Path.Combine(root, ".bradevo-cache");
             Env.Window(root,
                 f => Env.Click(f, "УСТАНОВИТЬ ИГРУ"),
-                f => Env.Shows(f, "Загружаем только нужные данные") && Env.Click(f, "Пауза"),
-                f => Env.Shows(f, "Загрузка приостановлена") && Directory.GetFiles(cache, "*.part").Any(p => new FileInfo(p).Length > 0) && Env.Click(f, "УСТАНОВИТЬ ИГРУ"),
+                f => Env.Shows(f, "Загружаем только нужные данные") && Directory.GetFiles(cache, "*.part").Any(p => new FileInfo(p).Length > 0) && Env.Click(f, "Пауза"),
+                f => Env.Shows(f, "Загрузка приостановлена") && Directory.GetFiles(cache, "*.part").Any() && Env.Click(f, "УСТАНОВИТЬ ИГРУ"),
                 f => Env.Shows(f, "Клиент готов к приключению") && Env.Click(f, "ИГРАТЬ  ›"),
                 f => Env.Shows(f, "Приятной игры!"));
             Assert.Empty(Directory.GetFiles(cache, "*.part"));
