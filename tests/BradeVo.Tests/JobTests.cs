@@ -18,6 +18,15 @@ namespace BradeVo.Tests
 #pragma warning restore 0649
         static Proof Read(string json) { return new JavaScriptSerializer().Deserialize<Proof>(File.ReadAllText(json)); }
         static string Json() { return Path.Combine(Env.Temp(), "out.json"); }
+        /// <summary>
+        /// What the stand-in game wrote once it ran.
+        /// </summary>
+        static string Launched(string root)
+        {
+            var launch = Path.Combine(root, "system", "launch.txt");
+            for (int i = 0; i < 100 && !File.Exists(launch); i++) Thread.Sleep(100);
+            return File.ReadAllText(launch);
+        }
 
         [Fact]
         public void WindowStartChecksItselfThenScansTheSavedFolder()
@@ -38,9 +47,7 @@ namespace BradeVo.Tests
                 f => Env.Shows(f, "Клиент готов к приключению") && Env.Click(f, "ИГРАТЬ  ›"),
                 f => Env.Shows(f, "Приятной игры!"));
             Assert.Empty(Directory.GetFiles(cache, "*.part"));
-            var launch = Path.Combine(root, "system", "launch.txt");
-            for (int i = 0; i < 100 && !File.Exists(launch); i++) Thread.Sleep(100);
-            Assert.Contains("frame-timer: 120", File.ReadAllText(launch));
+            Assert.Contains("frame-timer: 120", Launched(root));
         }
 
         [Fact]
@@ -94,9 +101,7 @@ namespace BradeVo.Tests
             Assert.Equal(release.archivePatches[0].targetSha256, UpdateEngine.Hash(Path.Combine(root, "Data", "Character", "Bin.bbz")));
             Assert.True(File.Exists(Path.Combine(root, ".bradevo-cache", "Asda2.before-frame-timer.exe")));
             Assert.Contains("FPS_Show=FALSE", File.ReadAllText(Path.Combine(root, "system", "NewConfig.ini")));
-            var launch = Path.Combine(root, "system", "launch.txt");
-            for (int i = 0; i < 100 && !File.Exists(launch); i++) Thread.Sleep(100);
-            Assert.Equal("arguments: EIRUDJES2385AKDJF74\nframe-timer: 120\n", File.ReadAllText(launch));
+            Assert.Equal("arguments: EIRUDJES2385AKDJF74\nframe-timer: 120\n", Launched(root));
         }
 
         [Fact]
