@@ -53,8 +53,7 @@ namespace BradeVo.Tests
         [Fact]
         public void ControlSettingsDialogShowsAndSavesTheMode()
         {
-            var root = Env.Temp(); Directory.CreateDirectory(Path.Combine(root, "system")); File.WriteAllText(Path.Combine(root, "system", "Asda2.exe"), "game");
-            File.WriteAllText(Path.Combine(root, "system", "GameControls.ini"), "[Controls]\r\nADMode=1\r\n");
+            var root = Env.Game("[Controls]\r\nADMode=1\r\n");
             Env.Window(root,
                 f => Env.Shows(f, "Установим игру в новую папку") && Env.Click(f, "УПРАВЛЕНИЕ"),
                 f =>

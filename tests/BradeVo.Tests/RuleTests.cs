@@ -65,29 +65,23 @@ namespace BradeVo.Tests
             Assert.StartsWith("Сервер не подтвердил докачку.", e.Message);
         }
 
-        static string Game(string ini = null)
-        {
-            var root = Env.Temp(); Directory.CreateDirectory(Path.Combine(root, "system")); File.WriteAllText(Path.Combine(root, "system", "Asda2.exe"), "game");
-            if (ini != null) File.WriteAllText(Path.Combine(root, "system", "GameControls.ini"), ini);
-            return root;
-        }
         static string Controls(string root) { return File.ReadAllText(Path.Combine(root, "system", "GameControls.ini")); }
 
         [Fact]
         public void ControlModeIsReadAndWrittenInPlace()
         {
-            var root = Game("[Other]\r\nADMode=1\r\n[controls]\r\n admode = 1 \r\nZoom=3\r\n");
+            var root = Env.Game("[Other]\r\nADMode=1\r\n[controls]\r\n admode = 1 \r\nZoom=3\r\n");
             Assert.Equal(1, App.ReadADMode(root));
             App.SaveADMode(root, 0);
             Assert.Equal("[Other]\r\nADMode=1\r\n[controls]\r\nADMode=0\r\nZoom=3\r\n", Controls(root));
-            root = Game("[Controls]\r\nZoom=3\r\n\r\n[Next]\r\nY=2");
+            root = Env.Game("[Controls]\r\nZoom=3\r\n\r\n[Next]\r\nY=2");
             Assert.Equal(0, App.ReadADMode(root));
             App.SaveADMode(root, 1);
             Assert.Equal("[Controls]\r\nZoom=3\r\nADMode=1\r\n\r\n[Next]\r\nY=2", Controls(root));
-            root = Game("[Next]\r\nY=2");
+            root = Env.Game("[Next]\r\nY=2");
             App.SaveADMode(root, 1);
             Assert.Equal("[Next]\r\nY=2\r\n[Controls]\r\nADMode=1\r\n", Controls(root));
-            root = Game();
+            root = Env.Game();
             App.SaveADMode(root, 1);
             Assert.Equal("[Controls]\r\nADMode=1\r\n", Controls(root));
         }
@@ -97,14 +91,14 @@ namespace BradeVo.Tests
         {
             var root = Env.Temp(); Directory.CreateDirectory(Path.Combine(root, "system"));
             Assert.Equal("Сначала выбери папку установленной игры.", Assert.Throws<IOException>(() => App.SaveADMode(root, 1)).Message);
-            root = Game(); Directory.CreateDirectory(Path.Combine(root, "system", "GameControls.ini"));
+            root = Env.Game(); Directory.CreateDirectory(Path.Combine(root, "system", "GameControls.ini"));
             Assert.Equal("Не удалось сохранить настройки управления.", Assert.Throws<IOException>(() => App.SaveADMode(root, 1)).Message);
         }
 
         [Fact]
         public void DisplaySettingsTurnTheCounterOffAndKeepTheFirstBackup()
         {
-            var root = Game(); var config = Path.Combine(root, "system", "NewConfig.ini"); var backup = Path.Combine(root, ".bradevo-cache", "NewConfig.before-fps120.ini");
+            var root = Env.Game(); var config = Path.Combine(root, "system", "NewConfig.ini"); var backup = Path.Combine(root, ".bradevo-cache", "NewConfig.before-fps120.ini");
             File.WriteAllText(config, "[System]\r\nResolutionX=1920\r\nfps_show=true\r\n[Graphic]\r\nFPS_Show=TRUE\r\n");
             App.PrepareDisplaySettings(root);
             Assert.Equal("[System]\r\nResolutionX=1920\r\nFPS_Show=FALSE\r\n[Graphic]\r\nFPS_Show=TRUE\r\n", File.ReadAllText(config));

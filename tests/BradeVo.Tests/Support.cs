@@ -40,6 +40,16 @@ namespace BradeVo.Tests
             return root;
         }
 
+        /// <summary>
+        /// A game folder (system/Asda2.exe present), with this system/GameControls.ini if given.
+        /// </summary>
+        public static string Game(string ini = null)
+        {
+            var root = Temp(); Directory.CreateDirectory(Path.Combine(root, "system")); File.WriteAllText(Path.Combine(root, "system", "Asda2.exe"), "game");
+            if (ini != null) File.WriteAllText(Path.Combine(root, "system", "GameControls.ini"), ini);
+            return root;
+        }
+
         public static void Server(string script)
         {
             using (var p = Process.Start(new ProcessStartInfo("bash", Path.Combine(Top, "stubs", "server", script)) { UseShellExecute = false })) p.WaitForExit();
