@@ -86,12 +86,12 @@ public class LauncherForm : Form {
         if(string.IsNullOrWhiteSpace(folder.Text)) { string here=Path.GetDirectoryName(Application.ExecutablePath); if(File.Exists(Path.Combine(here,"system","Asda2.exe"))) folder.Text=here; }
         if(string.IsNullOrWhiteSpace(folder.Text)) folder.Text=UpdateEngine.DefaultInstallRoot;
         // The launcher checks itself before the game. If SelfUpdater asks for a restart, the form
-        // closes and the client scan is skipped.
+        // closes and the client scan is skipped, as it is when the window was closed meanwhile.
         Shown += async delegate { if(preview) return; BeginWork("Проверяем лаунчер"); bool restart=false;
             try { var report=Reporter(); restart=await Task.Run(()=>SelfUpdater.Check(cancellation.Token,x=>report.Report(x),null)); }
             catch(OperationCanceledException) {} catch(Exception ex) { ShowError(ex); } finally { EndWork(); }
             if(restart) { Close(); return; }
-            if(!string.IsNullOrWhiteSpace(folder.Text)) await Scan(); };
+            if(!closing&&!string.IsNullOrWhiteSpace(folder.Text)) await Scan(); };
         // Closing during work is postponed rather than abandoned. The close is cancelled, the
         // running task is told to stop, and EndWork calls Close again once the task has unwound.
         FormClosing += delegate(object s, FormClosingEventArgs e){ if(busy){ closing=true; e.Cancel=true; cancellation.Cancel(); } };

@@ -283,15 +283,16 @@ public static class UpdateEngine {
       foreach (ClientFile file in group.files) {
         // Offsets are relative to the group start, because the part file holds only the range.
         token.ThrowIfCancellationRequested(); archive.Position = file.offset - group.start; string target = Stage(cache, file); NoLinks(target);
+        // A failed unpack or check closes and deletes the part, so the next run fetches the range
+        // again instead of resuming corrupt data. A pause keeps it.
+        try {
         using (SliceStream slice = new SliceStream(archive, file.packed))
         using (Stream input = file.method == 8 ? (Stream)new DeflateStream(slice, CompressionMode.Decompress) : slice)
         using (FileStream output = File.Create(target)) {
           byte[] buffer = new byte[131072]; long total = 0; int n;
           while ((n = input.Read(buffer, 0, buffer.Length)) > 0) { token.ThrowIfCancellationRequested(); total += n; if (total > file.size) throw new InvalidDataException("Размер файла обновления не совпал."); output.Write(buffer, 0, n); }
         }
-        // A failed check deletes the part, so the next run fetches the range again instead of
-        // resuming corrupt data.
-        try { CheckStage(target, file); } catch { File.Delete(part); File.Delete(target); throw; }
+        CheckStage(target, file); } catch (Exception ex) when (!(ex is OperationCanceledException)) { archive.Dispose(); File.Delete(part); File.Delete(target); throw; }
         staged[file.path] = target;
       }
       // Only bytes fetched now are added, matching networkBytes.
