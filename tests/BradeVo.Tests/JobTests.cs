@@ -1,7 +1,6 @@
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
@@ -89,7 +88,7 @@ namespace BradeVo.Tests
             var json = Json(); var root = Env.Temp();
             // A whole cached range that does not unpack is fetched again on the next run.
             var plan = UpdateEngine.Scan(root, App.Bundled(), CancellationToken.None, _ => { }); var group = plan.groups.First(g => !g.update && g.files[0].method == 8);
-            var part = Path.Combine(root, ".bradevo-cache", UpdateEngine.Hash(Encoding.UTF8.GetBytes(plan.release.archiveSha256 + ":" + group.start + ":" + group.length)) + ".part");
+            var part = UpdateEngine.PartPath(plan, group);
             Directory.CreateDirectory(Path.GetDirectoryName(part)); using (var f = File.Create(part)) f.SetLength(group.length);
             Assert.Equal(1, App.Main(new[] { "--update", root, json }));
             Assert.False(File.Exists(part));
