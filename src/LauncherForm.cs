@@ -70,7 +70,7 @@ public class LauncherForm : Form {
         check.Click += async delegate { if(plan!=null&&plan.missing.Count>0) await Install(); else await Scan(); };
         play = ButtonText("ИГРАТЬ  ›", 882, 580, 176,52, true); play.Enabled=false; play.Click += delegate { Launch(); };
 
-        version = LabelText("Лаунчер 1.0.36  ·  Windows", 695, 647, 368,21, 8, muted);
+        version = LabelText("Лаунчер "+App.Version+"  ·  Windows", 695, 647, 368,21, 8, muted);
         ButtonText("САЙТ ИГРЫ  ↗", 44, 629, 180, 34, false).Click += delegate { Process.Start(new ProcessStartInfo(App.Server + "/") { UseShellExecute=true }); };
         Button shortcut = ButtonText("ЯРЛЫК НА РАБОЧИЙ СТОЛ", 238, 629, 267, 34, false);
         shortcut.Click += delegate { try { CreateDesktopShortcut(); shortcut.Text="ЯРЛЫК СОЗДАН  ✓"; } catch(Exception ex){ MessageBox.Show(this,ex.Message,"BradeVo",MessageBoxButtons.OK,MessageBoxIcon.Information); } };
@@ -178,7 +178,7 @@ public class LauncherForm : Form {
         // returns without entering the busy state.
         try { folder.Text=UpdateEngine.DetectRoot(folder.Text.Trim()); Save(); } catch(Exception ex){ ShowError(ex); return; }
         string root=folder.Text; BeginWork("Проверяем обновления"); var report=Reporter(); string fallback=null;
-        try{ plan=await Task.Run(()=>UpdateEngine.Scan(root,App.Latest(s=>fallback=s,cancellation.Token),cancellation.Token,x=>report.Report(x))); version.Text="Лаунчер 1.0.36  ·  Клиент "+plan.release.version;
+        try{ plan=await Task.Run(()=>UpdateEngine.Scan(root,App.Latest(s=>fallback=s,cancellation.Token),cancellation.Token,x=>report.Report(x))); version.Text="Лаунчер "+App.Version+"  ·  Клиент "+plan.release.version;
             if(plan.missing.Count==0){state.Text="Клиент готов к приключению";details.Text="Все файлы на месте. Можно играть.";transfer.Text="Загрузка не требуется";}
             else if(plan.missing.Count==plan.release.files.Count){state.Text="Установим игру в новую папку";details.Text="Папка создастся автоматически.\nСкачать из интернета: "+Bytes(plan.networkBytes)+".";transfer.Text=plan.cachedBytes>0?"Уже скачано и сохранено: "+Bytes(plan.cachedBytes):"Нажми «Установить игру»";}
             else {state.Text="Используем уже скачанные файлы";details.Text="Нужно восстановить: "+plan.missing.Count.ToString("N0")+" файлов.\nСкачать из интернета: "+Bytes(plan.networkBytes)+".";transfer.Text=plan.cachedBytes>0?"Уже скачано и сохранено: "+Bytes(plan.cachedBytes):plan.networkBytes==0?"Нужные исправления уже включены в лаунчер":"Будут загружены только необходимые данные";}

@@ -95,8 +95,8 @@ namespace BradeVo
             catch (HttpRequestException) { return false; }
             catch (OperationCanceledException) { if (token.IsCancellationRequested) throw; return false; }
             var release = Verify(signedBytes);
-            // Only releases strictly newer than 1.0.36 are installed.
-            if (new Version(release.version) <= new Version("1.0.36")) return false;
+            // Only releases strictly newer than this launcher are installed.
+            if (new Version(release.version) <= new Version(App.Version)) return false;
             var dir = Path.Combine(App.SettingsDir, "launcher-update", release.version);
             UpdateEngine.NoLinks(dir); Directory.CreateDirectory(dir);
             // The partial file is named by its expected hash, so a download for a different
@@ -160,7 +160,7 @@ namespace BradeVo
                 || !Path.GetFileName(target).Equals("BradeVo.exe", StringComparison.OrdinalIgnoreCase)
                 || target.Equals(exe, StringComparison.OrdinalIgnoreCase)
                 || UpdateEngine.Hash(exe) != release.exeSha256 || new FileInfo(exe).Length != release.exeBytes
-                || release.version != "1.0.36")
+                || release.version != App.Version)
                 throw new IOException("Проверка установки лаунчера не прошла.");
 
             UpdateEngine.NoLinks(target); UpdateEngine.NoLinks(channel);
