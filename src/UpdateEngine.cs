@@ -307,11 +307,11 @@ public static class UpdateEngine {
     try {
       foreach (ClientFile file in plan.missing) {
         // The staged copy is verified again just before it replaces the game file.
-        string target = Target(plan.root, file.path), source2 = staged[file.path]; CheckStage(source2, file); Directory.CreateDirectory(Path.GetDirectoryName(target));
+        string target = Target(plan.root, file.path), stagedFile = staged[file.path]; CheckStage(stagedFile, file); Directory.CreateDirectory(Path.GetDirectoryName(target));
         string backup = null;
         // File.Replace preserves the previous copy for rollback without a delete-before-copy gap.
-        if (File.Exists(target)) { backup = Path.Combine(backups, file.path.Replace('/', Path.DirectorySeparatorChar)); NoLinks(backup); Directory.CreateDirectory(Path.GetDirectoryName(backup)); File.Replace(source2, target, backup); }
-        else File.Move(source2, target);
+        if (File.Exists(target)) { backup = Path.Combine(backups, file.path.Replace('/', Path.DirectorySeparatorChar)); NoLinks(backup); Directory.CreateDirectory(Path.GetDirectoryName(backup)); File.Replace(stagedFile, target, backup); }
+        else File.Move(stagedFile, target);
         placed.Add(Tuple.Create(target, backup));
       }
     } catch {
